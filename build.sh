@@ -9,4 +9,9 @@ dotnet build tests/QuickSnip.Tests.csproj -nologo -v q
 runner="$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 test_home=$(mktemp -d)
 trap 'rm -rf "$test_home"' EXIT
-HOME="$test_home" LD_LIBRARY_PATH="$PWD/stubs/bin" mono "$runner" tests/bin/Debug/net48/QuickSnip.Tests.dll
+# -noappdomain: Mono's Windows Forms threads keep a test domain from unloading in time.
+HOME="$test_home" LD_LIBRARY_PATH="$PWD/stubs/bin" mono "$runner" tests/bin/Debug/net48/QuickSnip.Tests.dll -noappdomain \
+    | tee "$test_home/results"
+# The runner's summary, as the one line CI reads: "N passed, N failed, N skipped".
+awk '/Total:/ { gsub(",", ""); for (i = 1; i < NF; i++) n[$i] = $(i + 1)
+    print n["Total:"] - n["Failed:"] - n["Skipped:"] " passed, " n["Failed:"] + n["Errors:"] " failed, " n["Skipped:"] " skipped" }' "$test_home/results"
