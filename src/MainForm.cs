@@ -222,7 +222,8 @@ namespace QuickSnip
                 Padding = new Padding(12, 0, 12, 0),
                 BackColor = Ui.Panel,
                 ForeColor = Ui.Muted,
-                Font = new Font("Segoe UI", 9.5F)
+                Font = new Font("Segoe UI", 9.5F),
+                UseMnemonic = false // shows the '&' in "applied & copied" rather than underlining
             };
 
             // Docked controls are laid out from the last added backwards, so the toolbar and
