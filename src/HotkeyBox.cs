@@ -2,6 +2,7 @@
  * A text box that records a key combination instead of taking text: a key pressed with its
  * modifiers becomes Value, Backspace clears it, and modifier keys alone change nothing.
  */
+using System.Drawing;
 using System.Windows.Forms;
 
 namespace QuickSnip
@@ -14,7 +15,7 @@ namespace QuickSnip
         {
             Width = 200;
             BackColor = Ui.Field;
-            ForeColor = System.Drawing.Color.White;
+            ForeColor = Color.White;
             // Ctrl+C, Ctrl+V and the like are combinations to record, not clipboard commands.
             ShortcutsEnabled = false;
         }

@@ -154,13 +154,13 @@ static void grab(const Hotkey *h, int on)
 int RegisterHotKey(void *hwnd, int id, unsigned mods, unsigned vk)
 {
     KeySym sym = keysym_of(vk);
-    if (sym == NoSymbol || hotkey_count == MAX_HOTKEYS || !begin()) return 0;
+    if (sym == NoSymbol || !begin()) return 0;
     Hotkey h = { (long)(intptr_t)hwnd, id, vk, mods, 0, XKeysymToKeycode(dpy, sym) };
     if (mods & MOD_ALT) h.xmods |= Mod1Mask;
     if (mods & MOD_CONTROL) h.xmods |= ControlMask;
     if (mods & MOD_SHIFT) h.xmods |= ShiftMask;
     if (mods & MOD_WIN) h.xmods |= Mod4Mask;
-    if (h.code == 0) { unlock_display(); return 0; }
+    if (h.code == 0 || hotkey_count == MAX_HOTKEYS) { unlock_display(); return 0; }
     grab(&h, 1);
     XSync(dpy, False);
     if (last_error) {

@@ -17,6 +17,9 @@ namespace QuickSnip.Tests
         static readonly string SettingsFile = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuickSnip", "settings.xml");
 
+        static object Values(AppSettings s) => (s.SnipHotkey, s.FullScreenHotkey, s.CopyHotkey, s.RunInBackground,
+            s.OpenEditorAfterBackgroundSnip, s.TrayTipShown);
+
         [Fact]
         public void SavedSettingsLoadBack()
         {
@@ -30,10 +33,7 @@ namespace QuickSnip.Tests
                 TrayTipShown = true
             };
             saved.Save();
-            var loaded = AppSettings.Load();
-            Assert.Equal((saved.SnipHotkey, saved.FullScreenHotkey, saved.CopyHotkey, false, true, true),
-                (loaded.SnipHotkey, loaded.FullScreenHotkey, loaded.CopyHotkey, loaded.RunInBackground,
-                 loaded.OpenEditorAfterBackgroundSnip, loaded.TrayTipShown));
+            Assert.Equal(Values(saved), Values(AppSettings.Load()));
         }
 
         [Fact]
@@ -44,10 +44,8 @@ namespace QuickSnip.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));
                 if (content == null) File.Delete(SettingsFile);
                 else File.WriteAllText(SettingsFile, content);
-                var loaded = AppSettings.Load();
                 Assert.Equal((AppSettings.DefaultSnipHotkey, AppSettings.DefaultFullScreenHotkey, AppSettings.DefaultCopyHotkey, true, false, false),
-                    (loaded.SnipHotkey, loaded.FullScreenHotkey, loaded.CopyHotkey, loaded.RunInBackground,
-                     loaded.OpenEditorAfterBackgroundSnip, loaded.TrayTipShown));
+                    Values(AppSettings.Load()));
             }
         }
 
