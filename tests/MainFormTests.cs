@@ -4,6 +4,7 @@
  */
 using System;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -16,8 +17,6 @@ namespace QuickSnip.Tests
     public class MainFormTests : IDisposable
     {
         public void Dispose() => ExitAll();
-
-        static Image Preview(MainForm form) => All<PictureBox>(form).Single().Image;
 
         static MainForm ShowWithFullSnip()
         {
@@ -100,11 +99,11 @@ namespace QuickSnip.Tests
             var form = ShowWithFullSnip();
             var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(dir);
-            foreach (var (name, format) in new[] { ("a.png", System.Drawing.Imaging.ImageFormat.Png), ("b.JPG", System.Drawing.Imaging.ImageFormat.Jpeg) })
+            foreach (var (name, format) in new[] { ("a.png", ImageFormat.Png), ("b.JPG", ImageFormat.Jpeg) })
             {
                 string file = Path.Combine(dir, name);
                 WhenOpen<Form>(dialog => AnswerSaveDialog(dialog, file), f => f != form);
-                if (format == System.Drawing.Imaging.ImageFormat.Png) Find<Button>(form, "Save As...").PerformClick();
+                if (format == ImageFormat.Png) Find<Button>(form, "Save As...").PerformClick();
                 else Key(form, Keys.Control | Keys.S);
                 Assert.Equal("Saved to " + file, Status(form));
                 using var saved = Image.FromFile(file);

@@ -53,7 +53,7 @@ namespace QuickSnip.Tests
                 Pump(() => Status(form).StartsWith("Captured") && form.Visible);
             });
             Assert.Equal("Captured 100 x 60 px (auto-copied to clipboard)", Status(form));
-            Assert.Equal(new Size(100, 60), All<PictureBox>(form).Single().Image.Size);
+            Assert.Equal(new Size(100, 60), Preview(form).Size);
         }
 
         [Fact]
@@ -66,7 +66,7 @@ namespace QuickSnip.Tests
             Key(form, Keys.Control | Keys.N);
             Pump(() => shown && form.Visible);
             Assert.Equal(before, Status(form));
-            Assert.Null(All<PictureBox>(form).Single().Image);
+            Assert.Null(Preview(form));
         }
 
         [Fact]

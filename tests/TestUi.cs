@@ -59,6 +59,8 @@ namespace QuickSnip.Tests
         public static T Find<T>(Control root, string text) where T : Control =>
             All<T>(root).Single(c => c.Text == text);
 
+        public static System.Drawing.Image Preview(MainForm form) => All<PictureBox>(form).Single().Image;
+
         public static string Status(MainForm form) => All<Label>(form).Single().Text;
 
         /// <summary>Calls a protected handler such as OnMouseDown, as the control's WndProc does.</summary>
