@@ -73,11 +73,11 @@ namespace QuickSnip
 
             // Builds the muted label for the left column; its right margin of 16 separates it from
             // the value beside it.
-            Label Key(string co)
+            Label Key(string text)
             {
                 return new Label
                 {
-                    Text = co,
+                    Text = text,
                     AutoSize = true,
                     ForeColor = Ui.Muted,
                     Margin = new Padding(0, 4, 16, 4)
