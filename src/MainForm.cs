@@ -150,7 +150,7 @@ namespace QuickSnip
             {
                 1 => Color.FromArgb(250, 204, 21),
                 2 => Color.FromArgb(74, 222, 128),
-                3 => Color.FromArgb(59, 130, 246),
+                3 => Ui.Blue,
                 4 => Color.White,
                 _ => Color.FromArgb(239, 68, 68)
             };
